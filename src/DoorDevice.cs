@@ -80,6 +80,24 @@ namespace ZKDoor
 
         }
 
+        /// <summary>
+        /// Registers the controller for all its realtime events on every connect; the handlers are
+        /// added only once, so a reconnect does not upload each event twice.
+        /// </summary>
+        private void regiseterEvent()
+        {
+            this._zkem.RegEvent(this._addr, 65535);
+            if (isRegiseterEvent)
+                return;
+            isRegiseterEvent = true;
+            this._zkem.OnAttTransactionEx += _zkem_OnAttTransactionEx;
+            this._zkem.OnDoor += _zkem_OnDoor;
+            this._zkem.OnNewUser += _zkem_OnNewUser;
+            this._zkem.OnDisConnected += _zkem_OnDisConnected;
+            this._zkem.OnVerify += _zkem_OnVerify;
+            this._zkem.OnAlarm += _zkem_OnAlarm;
+        }
+
         private void _zkem_OnNewUser(int EnrollNumber)
         {
             readUser();
