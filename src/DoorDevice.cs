@@ -15,7 +15,6 @@ namespace ZKDoor
         Dictionary<string, string> _userNameMaps = new Dictionary<string, string>();
         bool isRegiseterEvent = false;
         public DoorDevice()
-            : base()
         {
             this._pollInterval = 30000;
         }
@@ -174,7 +173,7 @@ namespace ZKDoor
 
         private void _zkem_OnVerify(int userId)
         {
-            Log.d(this.DevInfo.devName + "事件onVerify：" + userId.ToString());
+            Log.d(this.DevInfo.devName + "事件onVerify：" + userId);
         }
 
         private void uploadDoorRecord(string name, int isOpen, string openType)
@@ -187,8 +186,7 @@ namespace ZKDoor
             info.intvalue = isOpen;
             status.deviceStatus.status.Add(info);
 
-            string jsonStatus = getDoorRecordJson(name, openType);
-            status.deviceStatus.jsonData = jsonStatus;
+            status.deviceStatus.jsonData = getDoorRecordJson(name, openType);
             uploadStutas(status);
         }
 
@@ -202,7 +200,7 @@ namespace ZKDoor
             doorRecord.deviceId = this.DevInfo.devId;
             doorRecord.deviceName = this.DevInfo.devName;
            // The JSON is prefixed with "TRecordDoor=" so the receiver can tell the record type.
-           return @"TRecordDoor=" + JsonConvert.SerializeObject(doorRecord);
+           return "TRecordDoor=" + JsonConvert.SerializeObject(doorRecord);
 
 
         }
